@@ -1,0 +1,6 @@
+namespace ObvaVan.Desktop
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
