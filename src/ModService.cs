@@ -436,7 +436,7 @@ internal sealed class ModService
     private static string ModsDir(Profile profile) =>
         Path.Combine(ObvaVanPaths.Instance(profile.IsolatedDir), "mods");
 
-    private static string SafeJarName(string fileName)
+    internal static string SafeJarName(string fileName)
     {
         // Path.GetFileName drops any directory part. Names that are empty or contain ".." are
         // rejected.
