@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using ObvaVan.Desktop;
+using ObvaVan.Stubs;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,27 +10,49 @@ using Xunit;
 namespace ObvaVan.Desktop.Tests;
 
 /// <summary>
-/// The program as UiServer.Start joins it, on a fresh ObvaVan root: XDG_CONFIG_HOME points at a new
-/// temporary folder before anything reads ObvaVanPaths.
+/// The program on a fresh ObvaVan root (XDG_CONFIG_HOME points at a new temporary folder before
+/// anything reads ObvaVanPaths): as UiServer.Start joins it, or, with stubs, as
+/// <c>new ApiRouter(http)</c> answering real HTTP, its HttpClient pointed at the stand-ins.
 /// </summary>
 public sealed class TestApp : IDisposable
 {
     private static readonly HttpClient Client = new();
-    private readonly UiServer _server;
+    private readonly UiServer? _server;
+    private readonly HttpListener? _listener;
 
     public string Temp { get; } = Directory.CreateTempSubdirectory("obvavan-test-").FullName;
-    public string Origin => _server.Origin;
+    public string Origin { get; }
+    public StubHost? Stubs { get; }
 
-    public TestApp(string? uiRoot = null)
+    public TestApp(string? uiRoot = null, bool stubs = false)
     {
         var config = Directory.CreateDirectory(Path.Combine(Temp, "config")).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        if (stubs)
+        {
+            Stubs = new StubHost();
+            _ = new Modrinth(Stubs);
+            var router = new ApiRouter(Stubs.Client());
+            Origin = $"http://127.0.0.1:{StubHost.FreePort()}/";
+            _listener = new HttpListener { Prefixes = { Origin } };
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    var ctx = await _listener.GetContextAsync();
+                    _ = Task.Run(() => router.Handle(ctx));
+                }
+            });
+            return;
+        }
         if (uiRoot == null)
         {
             uiRoot = Directory.CreateDirectory(Path.Combine(Temp, "ui")).FullName;
             File.WriteAllText(Path.Combine(uiRoot, "index.html"), "<html>test page</html>");
         }
         _server = UiServer.Start(uiRoot);
+        Origin = _server.Origin;
     }
 
     public static Task<HttpResponseMessage> Post(string origin, string cmd, object? args) =>
@@ -66,7 +89,9 @@ public sealed class TestApp : IDisposable
 
     public void Dispose()
     {
-        _server.Dispose();
+        _server?.Dispose();
+        _listener?.Close();
+        Stubs?.Dispose();
         try { Directory.Delete(Temp, true); } catch { }
     }
 }
