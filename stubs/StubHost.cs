@@ -28,6 +28,7 @@ public sealed class StubHost : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Dictionary<string, Func<StubRequest, StubResponse>> _hosts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, byte[]> _files = new();
 
     public int Port { get; }
 
@@ -43,6 +44,14 @@ public sealed class StubHost : IDisposable
     }
 
     public void Add(string host, Func<StubRequest, StubResponse> handler) => _hosts[host] = handler;
+
+    /// <summary>Serves these bytes at the https URL; returns the URL.</summary>
+    public string AddFile(string url, byte[] bytes)
+    {
+        var u = new Uri(url);
+        lock (_files) _files[u.Host + Uri.UnescapeDataString(u.AbsolutePath)] = bytes;
+        return url;
+    }
 
     /// <summary>An HttpClient whose handler sends https://HOST/PATH?QUERY to this host instead.</summary>
     public HttpClient Client() => new(new Rewrite(Port));
@@ -99,8 +108,10 @@ public sealed class StubHost : IDisposable
             var path = Uri.UnescapeDataString(slash < 0 ? "/" : raw[slash..]);
             var body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
             lock (Log) Log.Add(host + path);
-            resp = _hosts.TryGetValue(host, out var handler)
-                ? handler(new StubRequest(ctx.Request.HttpMethod, path, ctx.Request.QueryString, ctx.Request.Headers, body))
+            byte[]? file;
+            lock (_files) _files.TryGetValue(host + path, out file);
+            resp = file != null ? StubResponse.File(file)
+                : _hosts.TryGetValue(host, out var handler) ? handler(new StubRequest(ctx.Request.HttpMethod, path, ctx.Request.QueryString, ctx.Request.Headers, body))
                 : StubResponse.NotFound;
         }
         catch (Exception ex)

@@ -19,6 +19,7 @@ public sealed class TestApp : IDisposable
     private static readonly HttpClient Client = new();
     private readonly UiServer? _server;
     private readonly HttpListener? _listener;
+    private readonly string? _javaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
 
     public string Temp { get; } = Directory.CreateTempSubdirectory("obvavan-test-").FullName;
     public string Origin { get; }
@@ -32,6 +33,10 @@ public sealed class TestApp : IDisposable
         {
             Stubs = new StubHost();
             _ = new Modrinth(Stubs);
+            _ = new Mojang(Stubs);
+            _ = new Fabric(Stubs);
+            _ = new Forge(Stubs);
+            Environment.SetEnvironmentVariable("JAVA_HOME", Game.Java21(Path.Combine(Temp, "jdk21")));
             var router = new ApiRouter(Stubs.Client());
             Origin = $"http://127.0.0.1:{StubHost.FreePort()}/";
             _listener = new HttpListener { Prefixes = { Origin } };
@@ -92,6 +97,7 @@ public sealed class TestApp : IDisposable
         _server?.Dispose();
         _listener?.Close();
         Stubs?.Dispose();
+        Environment.SetEnvironmentVariable("JAVA_HOME", _javaHome);
         try { Directory.Delete(Temp, true); } catch { }
     }
 }
