@@ -6,8 +6,6 @@ namespace ObvaVan.Desktop.Tests;
 /// <summary>list_versions and install_and_launch against the Mojang, Fabric and Forge stand-ins and the stand-in game.</summary>
 public sealed class LaunchTests
 {
-    private static readonly Account Steve = new() { Name = "Steve", Uuid = "0f1e2d3c4b5a69788796a5b4c3d2e1f0", AccessToken = "mc-token-steve" };
-
     /// <summary>Launches the profile and returns what the stand-in game recorded: its class, the JVM's arguments and its own.</summary>
     private static async Task<(string Main, List<string> Jvm, List<string> Args)> Launch(TestApp app, JsonElement profile)
     {
@@ -34,7 +32,7 @@ public sealed class LaunchTests
     public async Task Launch_Fabric12110WithAutoJoinAndRecommendedMods()
     {
         using var app = new TestApp(stubs: true);
-        new AuthService(new HttpClient()).Save(Steve);
+        new AuthService(new HttpClient()).Save(TestApp.Steve);
         var id = (await app.FirstProfile("1.21.10")).GetProperty("profileId").GetString();
         await app.Ok("update_profile_memory", new { profileId = id, memoryMb = 2048 });
         await app.Ok("set_auto_join", new { profileId = id, server = "play.example.org:25570" });
@@ -46,21 +44,24 @@ public sealed class LaunchTests
         Assert.Contains("-DFabricMcEmu= net.minecraft.client.main.Main ", jvm);
         Assert.DoesNotContain(jvm, a => a.Contains("HeapDumpPath") || a.Contains("${"));
         Assert.Equal("Steve", After(args, "--username"));
-        Assert.Equal(Steve.Uuid, After(args, "--uuid"));
-        Assert.Equal(Steve.AccessToken, After(args, "--accessToken"));
+        Assert.Equal(TestApp.Steve.Uuid, After(args, "--uuid"));
+        Assert.Equal(TestApp.Steve.AccessToken, After(args, "--accessToken"));
         Assert.Equal("fabric-loader-0.16.14-1.21.10", After(args, "--version"));
         Assert.Equal(TestApp.Instance(profile), After(args, "--gameDir"));
         Assert.Equal("play.example.org:25570", After(args, "--quickPlayMultiplayer"));
         Assert.DoesNotContain("--demo", args);
         var mods = Directory.GetFiles(Path.Combine(TestApp.Instance(profile), "mods"), "*.jar").Select(Path.GetFileName).Order();
         Assert.Equal(["fabric-api-0.116.0+1.21.10.jar", "lithium-fabric-0.16.0+mc1.21.10.jar", "sodium-fabric-0.7.0+mc1.21.10.jar"], mods);
+        var me = (await app.Ok("social_sync")).GetProperty("user");
+        Assert.Equal("ingame", me.GetProperty("status").GetString());
+        Assert.Equal("play.example.org:25570", me.GetProperty("server").GetString());
     }
 
     [Fact]
     public async Task Launch_Forge189WithTweakClassServerAndNatives()
     {
         using var app = new TestApp(stubs: true);
-        new AuthService(new HttpClient()).Save(Steve);
+        new AuthService(new HttpClient()).Save(TestApp.Steve);
         var id = (await app.FirstProfile("1.8.9")).GetProperty("profileId").GetString();
         await app.Ok("set_auto_join", new { profileId = id, server = "mc.example.org" });
 
@@ -85,7 +86,7 @@ public sealed class LaunchTests
         var id = profile.GetProperty("profileId").GetString();
         Assert.Equal("Bitte zuerst mit Microsoft anmelden.", await app.Err("install_and_launch", new { profileId = id }));
 
-        new AuthService(new HttpClient()).Save(Steve);
+        new AuthService(new HttpClient()).Save(TestApp.Steve);
         Assert.Equal("net.minecraft.client.main.Main", (await Launch(app, profile)).Main);
         lock (app.Stubs!.Log) app.Stubs.Log.Clear();
         await Launch(app, profile);
@@ -103,7 +104,7 @@ public sealed class LaunchTests
     public async Task Launch_RefusesOtherLoadersAndModernForgeInstallers()
     {
         using var app = new TestApp(stubs: true);
-        new AuthService(new HttpClient()).Save(Steve);
+        new AuthService(new HttpClient()).Save(TestApp.Steve);
         var quilt = (await app.Ok("create_profile", new { displayName = "Q", minecraftVersion = "1.20.1", loader = "quilt" })).GetProperty("selectedId").GetString();
         Assert.Equal("Loader quilt wird nicht unterstützt.", await app.Err("install_and_launch", new { profileId = quilt }));
         var forge = (await app.Ok("create_profile", new { displayName = "F", minecraftVersion = "1.20.1", loader = "forge" })).GetProperty("selectedId").GetString();

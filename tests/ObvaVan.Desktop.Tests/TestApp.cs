@@ -17,6 +17,10 @@ namespace ObvaVan.Desktop.Tests;
 public sealed class TestApp : IDisposable
 {
     private static readonly HttpClient Client = new();
+
+    /// <summary>Accounts that the social stand-in knows (stubs/social-accounts.json).</summary>
+    public static readonly Account Steve = new() { Name = "Steve", Uuid = "0f1e2d3c4b5a69788796a5b4c3d2e1f0", AccessToken = "mc-token-steve" };
+    public static readonly Account Alex = new() { Name = "Alex", Uuid = "a1b2c3d4e5f60718293a4b5c6d7e8f90", AccessToken = "mc-token-alex" };
     private readonly UiServer? _server;
     private readonly HttpListener? _listener;
     private readonly string? _javaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
@@ -36,6 +40,7 @@ public sealed class TestApp : IDisposable
             _ = new Mojang(Stubs);
             _ = new Fabric(Stubs);
             _ = new Forge(Stubs);
+            _ = new Social(Stubs);
             Environment.SetEnvironmentVariable("JAVA_HOME", Game.Java21(Path.Combine(Temp, "jdk21")));
             var router = new ApiRouter(Stubs.Client());
             Origin = $"http://127.0.0.1:{StubHost.FreePort()}/";
@@ -88,6 +93,13 @@ public sealed class TestApp : IDisposable
     {
         var store = await Ok("list_profiles");
         return store.GetProperty("profiles").EnumerateArray().First(p => p.GetProperty("minecraftVersion").GetString() == version);
+    }
+
+    /// <summary>Signs in as a finished sign-in does, after logging out whoever was signed in.</summary>
+    public async Task SignIn(Account account)
+    {
+        await Ok("logout");
+        new AuthService(new HttpClient()).Save(account);
     }
 
     public static string Instance(JsonElement profile) => ObvaVanPaths.Instance(profile.GetProperty("isolatedDir").GetString()!);
