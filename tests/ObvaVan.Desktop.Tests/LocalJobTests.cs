@@ -10,8 +10,13 @@ public sealed class LocalJobTests
     [Fact]
     public async Task Start_ServesPageAndApiThroughOneServer()
     {
-        using var app = new TestApp();
-        Assert.Equal("<html>test page</html>", await (await app.Get("/")).Content.ReadAsStringAsync());
+        // The ui folder beside the exe, as MainWindow starts it.
+        var ui = Path.Combine(AppContext.BaseDirectory, "ui");
+        using var app = new TestApp(ui);
+        var page = File.ReadAllText(Path.Combine(ui, "index.html"));
+        Assert.Contains("/api/cmd", page);
+        Assert.Equal(page, await (await app.Get("/")).Content.ReadAsStringAsync());
+        Assert.Equal(page, await (await app.Get("/mods/unknown")).Content.ReadAsStringAsync());
         Assert.Equal(3, (await app.Ok("list_profiles")).GetProperty("profiles").GetArrayLength());
     }
 
