@@ -38,11 +38,8 @@ internal static class MinecraftKiller
 
     private static bool IsMinecraft(Process proc)
     {
-        // Every javaw and Minecraft process counts as the game without a command-line check, so
-        // only plain java processes are filtered.
-        if (proc.ProcessName.Equals("javaw", StringComparison.OrdinalIgnoreCase))
-            return true;
-
+        // A Minecraft process counts as the game without a command-line check; java and javaw
+        // processes are filtered by their command line.
         if (proc.ProcessName.Equals("Minecraft", StringComparison.OrdinalIgnoreCase))
             return true;
 

@@ -86,7 +86,14 @@ public sealed class LocalJobTests
         var iris = (await app.Ok("list_mods", new { profileId = id })).EnumerateArray().Single(m => m.GetProperty("fileName").GetString() == "iris-fabric-1.8.jar");
         Assert.StartsWith("Iris braucht Sodium", iris.GetProperty("reason").GetString());
 
+        // An unrelated windowed Java program (a javaw process that is not the game) keeps running.
+        var javaw = Path.Combine(app.Temp, "javaw");
+        File.Copy("/bin/sleep", javaw);
+        File.SetUnixFileMode(javaw, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var other = System.Diagnostics.Process.Start(javaw, "60");
         Assert.Equal(3, (await app.Ok("uninstall_all_mods", new { profileId = id })).GetInt32());
+        Assert.False(other.HasExited);
+        other.Kill();
         Assert.Equal(["obvavan-fabric-1.21.10.jar"], Directory.GetFiles(mods, "*.jar").Select(Path.GetFileName));
     }
 
