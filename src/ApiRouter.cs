@@ -58,7 +58,7 @@ internal sealed class ApiRouter
         "set_auto_join" => SetJoin(Str(args, "profileId"), Str(args, "server", true)),
         "current_account" => _auth.Load(),
         "start_login" => await _auth.LoginInteractiveAsync(),
-        "poll_login" => await _auth.LoginInteractiveAsync(),
+        "poll_login" => _auth.Load(),
         "logout" => Logout(),
         "install_and_launch" => await Launch(Str(args, "profileId")),
         "list_mods" => _mods.List(_profiles.Get(Str(args, "profileId"))),

@@ -50,10 +50,12 @@ public sealed class LocalJobTests
     {
         using var app = new TestApp();
         Assert.Equal(JsonValueKind.Undefined, (await app.Ok("current_account")).ValueKind);
+        Assert.Equal(JsonValueKind.Undefined, (await app.Ok("poll_login")).ValueKind);
         new AuthService(new HttpClient()).Save(new Account { Name = "Steve", Uuid = "uuid-steve", AccessToken = "token-steve" });
         var session = Path.Combine(ObvaVanPaths.Root, "social-session.json");
         File.WriteAllText(session, "{\"token\":\"t\"}");
         Assert.Equal("Steve", (await app.Ok("current_account")).GetProperty("name").GetString());
+        Assert.Equal("Steve", (await app.Ok("poll_login")).GetProperty("name").GetString());
 
         await app.Ok("logout");
         Assert.Equal(JsonValueKind.Undefined, (await app.Ok("current_account")).ValueKind);
