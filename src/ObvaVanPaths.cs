@@ -50,10 +50,11 @@ internal static class ObvaVanPaths
                 foreach (var entry in Directory.GetFileSystemEntries(link))
                 {
                     var dest = Path.Combine(shared, Path.GetFileName(entry));
-                    // If the shared folder already has a world with that name, it is left where it
-                    // is; the non-recursive delete then throws and the catch block runs.
-                    if (!Directory.Exists(dest) && !File.Exists(dest))
-                        Directory.Move(entry, dest);
+                    // If the shared folder already has a world with that name, it is taken over
+                    // under a free name ("Welt (2)"), so the folder ends up empty and is linked.
+                    for (var i = 2; Directory.Exists(dest) || File.Exists(dest); i++)
+                        dest = Path.Combine(shared, $"{Path.GetFileName(entry)} ({i})");
+                    Directory.Move(entry, dest);
                 }
                 Directory.Delete(link, recursive: false); // nur leer entfernen
             }
@@ -72,7 +73,8 @@ internal static class ObvaVanPaths
                     UseShellExecute = false
                 };
                 // Waits at most four seconds; the exit code is not checked.
-                System.Diagnostics.Process.Start(psi)?.WaitForExit(4000);
+                using var mklink = System.Diagnostics.Process.Start(psi);
+                mklink?.WaitForExit(4000);
             }
             catch
             {

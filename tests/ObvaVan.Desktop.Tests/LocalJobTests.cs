@@ -43,6 +43,15 @@ public sealed class LocalJobTests
         foreach (var p in store.GetProperty("profiles").EnumerateArray().Skip(1).ToList())
             await app.Ok("delete_profile", new { profileId = p.GetProperty("profileId").GetString() });
         Assert.Equal("Das letzte Profil kann nicht gelöscht werden.", await app.Err("delete_profile", new { profileId = first }));
+
+        // A real saves folder whose world name the shared folder already has: every world ends up shared and linked.
+        var saves = Path.Combine(TestApp.Instance(await app.FirstProfile("1.21.10")), "saves");
+        Directory.Delete(saves);
+        foreach (var (dir, world, text) in new[] { (saves, "Welt", "mine"), (saves, "Insel", "insel"), (ObvaVanPaths.SharedSaves, "Welt", "shared") })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, world)).FullName, "level.dat"), text);
+        await app.Ok("list_profiles");
+        Assert.Equal(["insel", "mine", "shared"], Directory.GetDirectories(saves).Select(w => File.ReadAllText(Path.Combine(w, "level.dat"))).Order());
+        Assert.NotNull(new DirectoryInfo(saves).LinkTarget);
     }
 
     [Fact]
