@@ -914,6 +914,12 @@ internal sealed class ModService
 
     private static bool SameProject(string fileName, string slug, string projectId)
     {
+        // Sodium add-ons name Sodium in their file names but are projects of their own.
+        if ((IsSodiumSlug(slug) || IsSodiumSlug(projectId)) && !IsSodiumJar(fileName))
+        {
+            return false;
+        }
+
         if (CatalogIdsFromFile(fileName).Any(id =>
                 id.Equals(slug, StringComparison.OrdinalIgnoreCase)
                 || id.Equals(projectId, StringComparison.OrdinalIgnoreCase)))

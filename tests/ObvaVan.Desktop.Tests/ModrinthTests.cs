@@ -57,9 +57,10 @@ public sealed class ModrinthTests
         var id = profile.GetProperty("profileId").GetString();
         var mods = Path.Combine(TestApp.Instance(profile), "mods");
         File.WriteAllText(Path.Combine(mods, "sodium-fabric-0.5.0+mc1.21.10.jar"), "old");
+        File.WriteAllText(Path.Combine(mods, "sodium-extra-fabric-0.6.jar"), "add-on");
 
         await app.Ok("install_modrinth_mod", new { profileId = id, projectId = "sodium" });
-        Assert.Equal(["sodium-fabric-0.7.0+mc1.21.10.jar"], Directory.GetFiles(mods, "*.jar").Select(Path.GetFileName));
+        Assert.Equal(["sodium-extra-fabric-0.6.jar", "sodium-fabric-0.7.0+mc1.21.10.jar"], Directory.GetFiles(mods, "*.jar").Select(Path.GetFileName).Order());
 
         await app.Ok("uninstall_mod", new { profileId = id, fileName = "sodium-fabric-0.7.0+mc1.21.10.jar" });
         Assert.Contains("sodium", File.ReadAllLines(Path.Combine(mods, ".obvavan-blocked")));
