@@ -111,7 +111,7 @@ internal sealed class AuthService
         string text = await resp.Content.ReadAsStringAsync();
         if (!resp.IsSuccessStatusCode || string.IsNullOrWhiteSpace(text)) throw new InvalidOperationException("Kein Minecraft-Java-Profil auf diesem Microsoft-Konto.");
         using var doc = JsonDocument.Parse(text);
-        var me = new Account
+        return new Account
         {
             Name = doc.RootElement.GetProperty("name").GetString()!,
             Uuid = doc.RootElement.GetProperty("id").GetString()!,
@@ -119,7 +119,6 @@ internal sealed class AuthService
             RefreshToken = refresh,
             ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expires
         };
-        return me;
     }
 
     private Task<JsonElement> AuthenticateXboxAsync(string rpsTicket) =>
