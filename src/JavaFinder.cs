@@ -57,10 +57,8 @@ internal static class JavaFinder
         try
         {
             // javaw.exe schreibt nichts; java.exe daneben liefert die Version.
-            var exe = javaExe.EndsWith("javaw.exe", StringComparison.OrdinalIgnoreCase)
-                      && File.Exists(Path.Combine(Path.GetDirectoryName(javaExe)!, "java.exe"))
-                ? Path.Combine(Path.GetDirectoryName(javaExe)!, "java.exe")
-                : javaExe;
+            var java = Path.Combine(Path.GetDirectoryName(javaExe)!, "java.exe");
+            var exe = javaExe.EndsWith("javaw.exe", StringComparison.OrdinalIgnoreCase) && File.Exists(java) ? java : javaExe;
             var psi = new ProcessStartInfo(exe, "-version")
             {
                 RedirectStandardError = true,
